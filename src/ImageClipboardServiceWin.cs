@@ -134,7 +134,7 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
     [SupportedOSPlatform("windows")]
     private void SetClipboardImage(byte[] imageBytes)
     {
-        using var source = SKBitmap.Decode(imageBytes);
+        using var source = SKImage.FromEncodedData(imageBytes);
         if (source is null || source.Width <= 0 || source.Height <= 0)
         {
             return;
@@ -144,7 +144,7 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
         using var rgba = new SKBitmap(new SKImageInfo(source.Width, source.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
         using (var canvas = new SKCanvas(rgba))
         {
-            canvas.DrawBitmap(source, 0, 0);
+            canvas.DrawImage(source, 0, 0);
             canvas.Flush();
         }
 
