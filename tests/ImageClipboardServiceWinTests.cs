@@ -52,6 +52,7 @@ public class ImageClipboardServiceWinTests
         Assert.Equal([R], Pixels(first, 1, 1));
         Assert.Equal([B], Pixels(second, 1, 1));
         Assert.False(images.TryTake(out _, 1500));
+        StopWatching(service);
     }
 
     public static TheoryData<byte[], uint[]?> Dibs => new()
@@ -142,16 +143,29 @@ public class ImageClipboardServiceWinTests
         var images = new BlockingCollection<byte[]>();
         var service = new ImageClipboardServiceWin();
         service.ClipboardImageChanged += (_, png) => images.Add(png);
-        var watchTask = typeof(ImageClipboardServiceWin).GetField("_watchTask", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
         // Encoded as the service encodes, so that the hashes can match.
         await service.SetImage(Png(2, 1, G, B));
         service.BeginWatching();
-        var watch = watchTask.GetValue(service);
+        var watch = Field(service, "_watchTask");
         service.BeginWatching();
 
-        Assert.Same(watch, watchTask.GetValue(service));
+        Assert.Same(watch, Field(service, "_watchTask"));
         Assert.False(images.TryTake(out _, 2000));
+        StopWatching(service);
+    }
+
+    private static object? Field(IImageClipboardService service, string name) =>
+        typeof(ImageClipboardServiceWin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(service);
+
+    /// <summary>
+    /// The service has no way to stop watching. Its watch is ended here, because under Wine a
+    /// watcher's OpenClipboard(NULL) can take the clipboard over from the service in later tests.
+    /// </summary>
+    private static void StopWatching(IImageClipboardService service)
+    {
+        ((CancellationTokenSource)Field(service, "_watchCts")!).Cancel();
+        ((Task)Field(service, "_watchTask")!).Wait();
     }
 
     private static byte[] Dib(int width, int height, short bitCount, int compression, byte[] pixels)

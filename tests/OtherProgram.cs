@@ -9,12 +9,13 @@ internal static class OtherProgram
 {
     public const uint CfDib = 8;
     public const uint CfDibV5 = 17;
+    private const IntPtr HwndMessage = -3;
 
     public static uint PngFormat { get; } = RegisterClipboardFormat("PNG");
 
     public static void Put(params (uint Format, byte[] Data)[] formats)
     {
-        Open();
+        var window = Open();
         try
         {
             Assert.True(EmptyClipboard());
@@ -28,13 +29,13 @@ internal static class OtherProgram
         }
         finally
         {
-            CloseClipboard();
+            Close(window);
         }
     }
 
     public static byte[]? Read(uint format)
     {
-        Open();
+        var window = Open();
         try
         {
             var handle = GetClipboardData(format);
@@ -50,17 +51,37 @@ internal static class OtherProgram
         }
         finally
         {
-            CloseClipboard();
+            Close(window);
         }
     }
 
     /// <summary>
-    /// Waits while a watcher holds the clipboard open.
+    /// Opens the clipboard with a window of its own, as programs do, and waits while a watcher holds
+    /// it. Wine lets one OpenClipboard(NULL) take the clipboard over from another, but not from a
+    /// window.
     /// </summary>
-    private static void Open()
+    private static IntPtr Open()
     {
-        Assert.True(SpinWait.SpinUntil(() => OpenClipboard(IntPtr.Zero), 2000));
+        var window = CreateWindowEx(0, "STATIC", null, 0, 0, 0, 0, 0, HwndMessage, 0, 0, 0);
+        Assert.True(SpinWait.SpinUntil(() => OpenClipboard(window), 2000));
+        return window;
     }
+
+    /// <summary>
+    /// Closes the clipboard and destroys the window: a window that reads no messages would keep the
+    /// service's EmptyClipboard waiting 5 s for its WM_DESTROYCLIPBOARD. The data stays.
+    /// </summary>
+    private static void Close(IntPtr window)
+    {
+        CloseClipboard();
+        DestroyWindow(window);
+    }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern IntPtr CreateWindowEx(uint exStyle, string className, string? windowName, uint style, int x, int y, int width, int height, IntPtr parent, IntPtr menu, IntPtr instance, IntPtr param);
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyWindow(IntPtr hWnd);
 
     [DllImport("user32.dll")]
     private static extern bool OpenClipboard(IntPtr hWndNewOwner);
