@@ -172,6 +172,10 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
             Buffer.BlockCopy(row, 0, dib, 40 + ((rgba.Height - y - 1) * rowBytes), rowBytes);
         }
 
+        // The watcher reads the image back from the DIB as PNG, so the hash stored below is of that
+        // PNG, worked out before the clipboard is opened.
+        var dibPngHash = SHA256.HashData(ConvertDibToPng(dib)!);
+
         // OpenClipboard fails while another program holds the clipboard. If all 5 tries fail,
         // nothing is placed and the stored hash is left unchanged.
         for (var attempt = 0; attempt < 5; attempt++)
@@ -246,7 +250,7 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
                 // and GetCurrentImage returns these bytes.
                 lock (_sync)
                 {
-                    _lastImageHash = SHA256.HashData(imageBytes);
+                    _lastImageHash = dibPngHash;
                     _lastImageBytes = imageBytes.ToArray();
                 }
                 return;

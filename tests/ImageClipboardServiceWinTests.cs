@@ -144,8 +144,9 @@ public class ImageClipboardServiceWinTests
         var service = new ImageClipboardServiceWin();
         service.ClipboardImageChanged += (_, png) => images.Add(png);
 
-        // Encoded as the service encodes, so that the hashes can match.
-        await service.SetImage(Png(2, 1, G, B));
+        // A JPEG: the watcher reads the picture back from the clipboard as PNG, not as these bytes.
+        using var jpeg = SKImage.FromEncodedData(Png(2, 1, G, B)).Encode(SKEncodedImageFormat.Jpeg, 100);
+        await service.SetImage(jpeg.ToArray());
         service.BeginWatching();
         var watch = Field(service, "_watchTask");
         service.BeginWatching();
