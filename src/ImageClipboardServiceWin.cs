@@ -141,8 +141,8 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
         }
 
         // The image is redrawn as Bgra8888 so each 32-bit pixel is already in DIB byte order.
-        using var rgba = new SKBitmap(new SKImageInfo(source.Width, source.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
-        using (var canvas = new SKCanvas(rgba))
+        using var bitmap = new SKBitmap(new SKImageInfo(source.Width, source.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+        using (var canvas = new SKCanvas(bitmap))
         {
             canvas.DrawImage(source, 0, 0);
             canvas.Flush();
@@ -150,26 +150,26 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
 
         // 32-bit rows are always 4-byte aligned, so no padding is needed. For example, 100x50
         // gives rowBytes 400, pixelBytes 20000 and a 20040-byte buffer.
-        var rowBytes = checked(rgba.Width * 4);
-        var pixelBytes = checked(rowBytes * rgba.Height);
+        var rowBytes = checked(bitmap.Width * 4);
+        var pixelBytes = checked(rowBytes * bitmap.Height);
         var dib = new byte[checked(40 + pixelBytes)];
         // BITMAPINFOHEADER: positive height marks bottom-up rows, 1 plane, 32 bits, compression 0.
         // Unwritten fields stay zero.
         WriteInt32(dib, 0, 40);
-        WriteInt32(dib, 4, rgba.Width);
-        WriteInt32(dib, 8, rgba.Height);
+        WriteInt32(dib, 4, bitmap.Width);
+        WriteInt32(dib, 8, bitmap.Height);
         WriteInt16(dib, 12, 1);
         WriteInt16(dib, 14, 32);
         WriteInt32(dib, 16, 0);
         WriteInt32(dib, 20, pixelBytes);
 
         var row = new byte[rowBytes];
-        for (var y = 0; y < rgba.Height; y++)
+        for (var y = 0; y < bitmap.Height; y++)
         {
             // The row is read by Skia's RowBytes, which may exceed width*4, and written in reverse
             // order for bottom-up storage.
-            Marshal.Copy(IntPtr.Add(rgba.GetPixels(), y * rgba.RowBytes), row, 0, rowBytes);
-            Buffer.BlockCopy(row, 0, dib, 40 + ((rgba.Height - y - 1) * rowBytes), rowBytes);
+            Marshal.Copy(IntPtr.Add(bitmap.GetPixels(), y * bitmap.RowBytes), row, 0, rowBytes);
+            Buffer.BlockCopy(row, 0, dib, 40 + ((bitmap.Height - y - 1) * rowBytes), rowBytes);
         }
 
         // The watcher reads the image back from the DIB as PNG, so the hash stored below is of that
