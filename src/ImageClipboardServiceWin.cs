@@ -381,9 +381,9 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
         }
 
         using var target = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
-        // Despite its name, this buffer holds the whole image, width*height*4 bytes, and is copied
-        // into the bitmap in one step.
-        var row = new byte[checked(width * height * 4)];
+        // This buffer holds the whole image, width*height*4 bytes, and is copied into the bitmap in
+        // one step.
+        var pixels = new byte[checked(width * height * 4)];
         for (var y = 0; y < height; y++)
         {
             // Positive DIB height means rows are stored bottom-up, so output row y reads source
@@ -393,14 +393,14 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
             var targetOffset = y * width * 4;
             if (bitCount == 32)
             {
-                Buffer.BlockCopy(dib, sourceOffset, row, targetOffset, width * 4);
+                Buffer.BlockCopy(dib, sourceOffset, pixels, targetOffset, width * 4);
                 // Pixels whose alpha byte is 0 become fully opaque, because many 32-bit DIBs leave
                 // alpha unset. Truly transparent pixels are turned opaque too.
                 for (var i = 3; i < width * 4; i += 4)
                 {
-                    if (row[targetOffset + i] == 0)
+                    if (pixels[targetOffset + i] == 0)
                     {
-                        row[targetOffset + i] = 255;
+                        pixels[targetOffset + i] = 255;
                     }
                 }
             }
@@ -412,15 +412,15 @@ internal sealed class ImageClipboardServiceWin : IImageClipboardService
                 {
                     var src = sourceOffset + (x * 3);
                     var dst = targetOffset + (x * 4);
-                    row[dst] = dib[src];
-                    row[dst + 1] = dib[src + 1];
-                    row[dst + 2] = dib[src + 2];
-                    row[dst + 3] = 255;
+                    pixels[dst] = dib[src];
+                    pixels[dst + 1] = dib[src + 1];
+                    pixels[dst + 2] = dib[src + 2];
+                    pixels[dst + 3] = 255;
                 }
             }
         }
 
-        Marshal.Copy(row, 0, target.GetPixels(), row.Length);
+        Marshal.Copy(pixels, 0, target.GetPixels(), pixels.Length);
         using var image = SKImage.FromBitmap(target);
         using var encoded = image.Encode(SKEncodedImageFormat.Png, 100);
         return encoded?.ToArray();
