@@ -9,6 +9,7 @@ internal static class OtherProgram
 {
     public const uint CfDib = 8;
     public const uint CfDibV5 = 17;
+    private const uint GmemMoveable = 0x0002;
     private const IntPtr HwndMessage = -3;
 
     public static uint PngFormat { get; } = RegisterClipboardFormat("PNG");
@@ -21,7 +22,7 @@ internal static class OtherProgram
             Assert.True(EmptyClipboard());
             foreach (var (format, data) in formats)
             {
-                var handle = GlobalAlloc(0x0002, (nuint)data.Length);
+                var handle = GlobalAlloc(GmemMoveable, (nuint)data.Length);
                 Marshal.Copy(data, 0, GlobalLock(handle), data.Length);
                 GlobalUnlock(handle);
                 Assert.NotEqual(IntPtr.Zero, SetClipboardData(format, handle));
